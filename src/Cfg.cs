@@ -95,6 +95,9 @@ namespace Ethereal
                 {
                     if (root == null) return list;
                     string[] subs = root.GetSubKeyNames();
+                    // The registry lists subkeys in its own order ("10" before "2"), so the
+                    // indices are put back in number order.
+                    Array.Sort(subs, delegate(string a, string b) { return a.Length != b.Length ? a.Length - b.Length : string.CompareOrdinal(a, b); });
                     for (int i = 0; i < subs.Length; i++)
                     {
                         using (RegistryKey k = root.OpenSubKey(subs[i]))
