@@ -15,8 +15,9 @@ namespace Ethereal
         public const string PlanName = "Ethereal Power Plan";
         public const string TaskName = "Ethereal Watcher";
         public const string SettingsKey = @"Software\EtherealOptimizer";
-        // Update server base addresses.
-        public static readonly string[] UpdateBases = {
+        // Update server base addresses; ETHEREAL_UPDATE_BASE, when set, stands in their place.
+        public static readonly string[] UpdateBases = Environment.GetEnvironmentVariable("ETHEREAL_UPDATE_BASE") != null
+            ? new string[] { Environment.GetEnvironmentVariable("ETHEREAL_UPDATE_BASE") } : new string[] {
             "https://updates.example/",
             "https://updates-mirror.example/"
         };
