@@ -50,9 +50,10 @@ namespace Ethereal
             // block on a full pipe.
             using (Process p = Process.Start(psi))
             {
+                // Standard error is read and discarded on its own thread, so it cannot fill while
+                // standard output is read to its end.
+                p.BeginErrorReadLine();
                 string o = p.StandardOutput.ReadToEnd();
-                // Standard error is read and discarded only to keep that pipe from filling.
-                p.StandardError.ReadToEnd();
                 // WaitForExit comes after the reads so ExitCode is available; reading first avoids
                 // the deadlock of waiting on a blocked writer.
                 p.WaitForExit();

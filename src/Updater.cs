@@ -123,6 +123,8 @@ namespace Ethereal
             catch (Exception ex)
             {
                 owner.Cursor = Cursors.Default;
+                // A failed swap leaves no program under its own name: put the running build back.
+                try { if (!File.Exists(cur) && File.Exists(cur + ".old")) File.Move(cur + ".old", cur); } catch { }
                 try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
                 MessageBox.Show(owner, "Update failed: " + ex.Message + "\n\nYou can download it from the Ethereal site instead.",
                     "Ethereal update", MessageBoxButtons.OK, MessageBoxIcon.Warning);
