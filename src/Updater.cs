@@ -68,12 +68,12 @@ namespace Ethereal
                     if (!Regex.IsMatch(file, "^[A-Za-z0-9._-]+$")) return;   // plain asset name only
 
                     Version avail = new Version(ver + (ver.Contains(".") ? string.Empty : ".0"));
-                    Version cur   = new Version("2.2");
+                    Version cur   = new Version(Shared.Version);
                     if (avail <= cur) return;
 
                     owner.BeginInvoke((MethodInvoker)delegate()
                     {
-                        string msg = "Ethereal " + ver + " is available (you have 2.2)." +
+                        string msg = "Ethereal " + ver + " is available (you have " + Shared.Version + ")." +
                                      (notes != string.Empty ? "\n\n" + notes : string.Empty) +
                                      "\n\nUpdate now? Ethereal will restart.";
                         if (MessageBox.Show(owner, msg, "Ethereal update",
