@@ -118,8 +118,8 @@ namespace Ethereal
                 // MouseSpeed's record stands for all three; with none, undo does nothing and logs
                 // nothing.
                 if (ReadPrev("mouse|MouseSpeed") == null) return null;
-                string[] prev = new string[3];
-                for (int i = 0; i < 3; i++)
+                string[] prev = new string[MouseVals.Length];
+                for (int i = 0; i < MouseVals.Length; i++)
                 {
                     prev[i] = ReadPrev("mouse|" + MouseVals[i]) ?? None;
                     if (prev[i] == None) k.DeleteValue(MouseVals[i], false);
