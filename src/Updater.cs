@@ -93,6 +93,7 @@ namespace Ethereal
         {
             string cur = Application.ExecutablePath;
             string tmp = cur + ".new";
+            string old = cur + ".old";
             try
             {
                 owner.Cursor = Cursors.WaitCursor;
@@ -112,7 +113,6 @@ namespace Ethereal
                     return;
                 }
 
-                string old = cur + ".old";
                 if (File.Exists(old)) File.Delete(old);
                 File.Move(cur, old);                        // free the running name
                 File.Move(tmp, cur);                        // put the new build in place
@@ -124,7 +124,7 @@ namespace Ethereal
             {
                 owner.Cursor = Cursors.Default;
                 // A failed swap leaves no program under its own name: put the running build back.
-                try { if (!File.Exists(cur) && File.Exists(cur + ".old")) File.Move(cur + ".old", cur); } catch { }
+                try { if (!File.Exists(cur) && File.Exists(old)) File.Move(old, cur); } catch { }
                 try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
                 MessageBox.Show(owner, "Update failed: " + ex.Message + "\n\nYou can download it from the Ethereal site instead.",
                     "Ethereal update", MessageBoxButtons.OK, MessageBoxIcon.Warning);
